@@ -258,7 +258,7 @@ namespace CaldaLin
 
         public string jsonPost(string tboxIp, Dictionary<string, object> dictionary)
         {
-            string result = "";
+            string result = "0";
             if (dictionary != null)
             {
                 string jsonPost = JsonConvert.SerializeObject(dictionary);
@@ -561,7 +561,7 @@ namespace CaldaLin
                 innerJoineTables.Add(new tblSel(longTable("STLINE"), "STFICHEREF=" + alref + " " + iocode));
                 if (sqlserverdal.SQLSingleReturnInt("SELECT LOGICALREF FROM " + longTable("SLTRANS") + " WHERE STFICHEREF=" + alref) > 0)
                 {
-                    innerJoineTables.Add(new tblSel("SLTRANS", "STFICHEREF=" + alref));
+                    innerJoineTables.Add(new tblSel(longTable("SLTRANS"), "STFICHEREF=" + alref));
                 }
             }
 
@@ -592,7 +592,7 @@ namespace CaldaLin
 
             if (tblName.Equals("CSROLL"))
             {
-                innerJoineTables.Add(new tblSel(longTable("CSCARD"), "LOGICALREF IN (SELECT CSREF FROM " + longTable("CSTRANS") + " WITH (NOLOCK) WHERE CSTRANS.ROLLREF=" + alref + ")"));
+                innerJoineTables.Add(new tblSel(longTable("CSCARD"), "LOGICALREF IN (SELECT CSREF FROM " + longTable("CSTRANS") + " WITH (NOLOCK) WHERE ROLLREF=" + alref + ")"));
                 innerJoineTables.Add(new tblSel(longTable("CSTRANS"), "ROLLREF=" + alref));
                 innerJoineTables.Add(new tblSel(longTable("CLFLINE"), "SOURCEFREF=" + alref + " AND MODULENR=" + FTYPE));
                 innerJoineTables.Add(new tblSel(longTable("PAYTRANS"), "FICHEREF=" + alref + " AND MODULENR=" + FTYPE));
@@ -1964,8 +1964,8 @@ namespace CaldaLin
                             foreach (JObject jlines in jsonMainNode[i]["BS_PRICE_TRAN_LINES"])
                             {
                                 jlines["HEADER_CODE"] = docCode;
-                                jlines["STOCK_REFERANSNR"] = getCenter_Logicalref(enumTables.ITEMS, (int)jlines["STOCK_REFERANSNR"]);
                                 jlines["STOCK_CODE"] = getCenter_ItemCode((int)jlines["STOCK_REFERANSNR"]);
+                                jlines["STOCK_REFERANSNR"] = getCenter_Logicalref(enumTables.ITEMS, (int)jlines["STOCK_REFERANSNR"]);
                                 alrefPos = RecordingToPos(conn, transaction, enumTablesForPos.BS_PRICE_TRAN_LINES, jlines, out Reference);
                                 if (alrefPos == -1) break;
                             }
