@@ -123,5 +123,141 @@ namespace CaldaLin.Tests
                 Assert.Contains("MSSQL Sunucu ayarları", branch.EventLog());
             }
         }
+        [Fact]
+        public void Automatic_pull_inserts_items_customers_and_price_documents_then_updates_changed_items()
+        {
+            using (var branch = new Branch())
+            {
+                var cj = new ClassJson();
+                var soon = DateTime.Now.AddMinutes(5);
+                Branch.Exec("INSERT INTO BS_STORE_MESSAGES (CONTENT, STATUS, DATE_, RECORDCOUNT) SELECT '_PRICEDOCUMENT', STATUS, DATE_, 0 FROM BS_STORE_MESSAGES WHERE CONTENT='_CLCARD'");
+                var dateBefore = (DateTime)Branch.Sql("SELECT DATE_ FROM BS_STORE_MESSAGES WHERE CONTENT='_ITEMSFORDESCKTOP'").Rows[0][0];
+                branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay", soon) + ", " + Branch.Item(502, "ITM0002", "Eski", DateTime.Now.AddDays(-1)) + "]");
+                branch.Center("_CLCARD", "[" + Branch.Customer(11, "120.01", "Yılmaz Market", soon) + "]");
+                branch.Center("_PRICEDOCUMENT", "[{\"LOGICALREF\": 3, \"USER_DOC_NUMBER\": \"F7\", \"DESCRIPTION\": \"Aralık\", \"BRANCH\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(soon) + "\","
+                    + "\"BS_PRICE_TRAN_LINES\": [{\"LOGICALREF\": 5, \"STOCK_REFERANSNR\": 501, \"PRICE\": 47.5}]}]");
+
+                cj.RemoteProseding_Automatic();
+
+                var item = Branch.Sql("SELECT LOGICALREF, CODE, NAME FROM " + cj.shortTable("ITEMS", false) + " WHERE ORGLOGICREF=501").Rows.Cast<DataRow>().Single();
+                int itemRef = (int)item["LOGICALREF"];
+                Assert.Equal(0, Branch.Sql("SELECT * FROM " + cj.shortTable("ITEMS", false) + " WHERE ORGLOGICREF=502").Rows.Count);
+                var units = Branch.Sql("SELECT U.LOGICALREF, B.ITMUNITAREF FROM " + cj.shortTable("ITMUNITA", false) + " U, " + cj.shortTable("UNITBARCODE", false)
+                    + " B WHERE B.ITEMREF=U.ITEMREF AND B.UNITLINEREF=U.UNITLINEREF AND U.ITEMREF=" + itemRef).Rows.Cast<DataRow>().ToList();
+                Assert.Equal(2, units.Count);
+                Assert.All(units, u => Assert.Equal(u[0], u[1]));
+                var prcRef = (int)Branch.Sql("SELECT LOGICALREF FROM " + cj.shortTable("PRCLIST", false) + " WHERE CARDREF=" + itemRef).Rows[0][0];
+                Assert.Equal(1, Branch.Sql("SELECT * FROM " + cj.shortTable("PRCLSTDIV", false) + " WHERE PARENTPRCREF=" + prcRef).Rows.Count);
+                Assert.Equal(1, Branch.Sql("SELECT * FROM " + cj.shortTable("INVDEF", false) + " WHERE ITEMREF=" + itemRef).Rows.Count);
+                Assert.Equal(1, Branch.Sql("SELECT * FROM " + cj.shortTable("DEFNFLDSCARDV", false) + " WHERE PARENTREF=" + itemRef).Rows.Count);
+                Assert.Equal("Yılmaz Market", Branch.Sql("SELECT DEFINITION_ FROM " + cj.shortTable("CLCARD", false) + " WHERE ORGLOGICREF=11").Rows[0][0]);
+                var header = Branch.Sql("SELECT USER_DOC_NUMBER FROM POSDB.dbo.BS_PRICE_TRAN_HEADRES").Rows[0];
+                var line = Branch.Sql("SELECT HEADER_CODE, STOCK_REFERANSNR, STOCK_CODE FROM POSDB.dbo.BS_PRICE_TRAN_LINES").Rows[0];
+                Assert.Equal(new object[] { "10001", "10001", itemRef, item["CODE"] }, new[] { header[0], line[0], line[1], line[2] });
+                Assert.NotEqual(dateBefore, Branch.Sql("SELECT DATE_ FROM BS_STORE_MESSAGES WHERE CONTENT='_ITEMSFORDESCKTOP'").Rows[0][0]);
+
+                branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay 1 kg", DateTime.Now.AddMinutes(10)) + "]");
+                cj.RemoteProseding_Automatic();
+
+                var after = Branch.Sql("SELECT LOGICALREF, NAME FROM " + cj.shortTable("ITEMS", false)).Rows.Cast<DataRow>().Single();
+                Assert.Equal(new object[] { itemRef, "Çay 1 kg" }, after.ItemArray);
+                Assert.Equal(2, Branch.Sql("SELECT * FROM " + cj.shortTable("UNITBARCODE", false)).Rows.Count);
+            }
+        }
+
+        [Fact]
+        public void Manual_pull_takes_only_this_branchs_messages_and_acknowledges_them()
+        {
+            using (var branch = new Branch())
+            {
+                branch.Settings(transType: "MANUEL");
+                var cj = new ClassJson();
+                var old = DateTime.Now.AddDays(-3);
+                branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay", old) + ", " + Branch.Item(502, "ITM0002", "Şeker", old) + "]");
+                branch.Center("_BRANCHMESSAGES", "[{\"ID\": 1, \"BRANCH\": 1, \"TABLENAME\": \"MATERIAL\", \"COMMAND\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(old) + "\", \"BS_BRANCH_CONTENT\": [{\"MESSAGEID\": 1, \"REFERANSNR\": 501, \"CODE\": \"ITM0001\"}]},"
+                    + "{\"ID\": 2, \"BRANCH\": 2, \"TABLENAME\": \"MATERIAL\", \"COMMAND\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(old) + "\", \"BS_BRANCH_CONTENT\": [{\"MESSAGEID\": 2, \"REFERANSNR\": 502, \"CODE\": \"ITM0002\"}]}]");
+
+                cj.RemoteProseding_Manuel();
+
+                Assert.Equal(501, Branch.Sql("SELECT ORGLOGICREF FROM " + cj.shortTable("ITEMS", false)).Rows.Cast<DataRow>().Single()[0]);
+                Func<int, int> pending = b => cj.getMessage(cj.info.serverIp, "getjsonresult", new System.Collections.Generic.Dictionary<string, object>
+                    { { "progrestype", "_BRANCHMESSAGES" }, { "Date", ClassJson.beginDateTime }, { "extraQuery", " AND BRANCH=" + b } })["Data"].Count();
+                Assert.Equal(0, pending(1));
+                Assert.Equal(1, pending(2));
+            }
+        }
+
+        [Fact]
+        public void Send_posts_queued_documents_with_center_refs_and_marks_their_status()
+        {
+            using (var branch = new Branch())
+            {
+                var cj = new ClassJson();
+                Func<string, string, string, int> insert = (table, cols, values) => Branch.Exec("INSERT INTO " + cj.longTable(table) + " (" + cols + ") VALUES (" + values + ")");
+                Branch.Exec("INSERT INTO " + cj.shortTable("CLCARD", false) + " (CODE, ORGLOGICREF) VALUES ('C1', 11)");
+                Branch.Exec("INSERT INTO " + cj.shortTable("CLCARD", false) + " (CODE, ORGLOGICREF) VALUES ('C2', 0)");
+                Branch.Exec("INSERT INTO " + cj.shortTable("ITEMS", false) + " (CODE, ORGLOGICREF) VALUES ('I1', 501)");
+                insert("BSVISIT", "CLIENTREF, NOTES", "2, 'eşleşmemiş cari'");
+                insert("INVOICE", "TRCODE, FICHENO, CLIENTREF, SALESMANREF, NETTOTAL", "8, 'F1', 1, 0, 10.5");
+                insert("STFICHE", "TRCODE, FICHENO, INVOICEREF, CLIENTREF", "8, 'F1', 1, 1");
+                insert("STFICHE", "TRCODE, FICHENO, INVOICEREF, CLIENTREF", "8, 'S2', 0, 1");
+                insert("STLINE", "STOCKREF, LINETYPE, IOCODE, STFICHEREF, INVOICEREF, CLIENTREF, AMOUNT", "1, 0, 4, 1, 1, 1, 2");
+                insert("STLINE", "STOCKREF, LINETYPE, IOCODE, STFICHEREF, INVOICEREF, CLIENTREF, AMOUNT", "1, 0, 4, 2, 0, 1, 3");
+                insert("SLTRANS", "STFICHEREF, SLREF, AMOUNT", "2, 7, 3");
+                insert("CSROLL", "TRCODE, ROLLNO, CARDREF", "1, 'R1', 1");
+                insert("CSCARD", "DOC, PORTFOYNO, AMOUNT", "1, 'P1', 100");
+                insert("CSTRANS", "CSREF, ROLLREF", "1, 1");
+                foreach (var module in new[] { 4, 6 })
+                {
+                    insert("CLFLINE", "CLIENTREF, SOURCEFREF, MODULENR, AMOUNT", "1, 1, " + module + ", 10.5");
+                    insert("PAYTRANS", "CARDREF, FICHEREF, MODULENR, TOTAL", "1, 1, " + module + ", 10.5");
+                }
+                Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'BSVISIT', 0), (1, 'INVOICE', 0), (2, 'STFICHE', 0), (1, 'CSROLL', 0), (99, 'BSVISIT', 0)");
+
+                cj.RemoteProseding_Automatic();
+
+                Assert.Equal(new[] { "1:2", "2:3", "3:3", "4:3" }, Branch.Sql("SELECT ID, STATUS FROM BS_STORE_TRANSFER ORDER BY ID").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1]));
+                Assert.Contains("LOGICALREF=2", branch.EventLog());
+                var sent = branch.Received().Select(JObject.Parse).ToArray();
+                Assert.Equal(new[] { "INVOICE", "STFICHE", "CSROLL" }, sent.Select(d => (string)d["TABLE_NAME"]));
+                Assert.Equal(new[] { 11, 11, 501, 11, 11 }, new[] { sent[0]["CLIENTREF"], sent[0]["STFICHE"][0]["CLIENTREF"], sent[0]["STLINE"][0]["STOCKREF"], sent[0]["CLFLINE"][0]["CLIENTREF"], sent[0]["PAYTRANS"][0]["CARDREF"] }.Select(t => (int)t));
+                Assert.Equal(7, (int)sent[1]["SLTRANS"][0]["SLREF"]);
+                Assert.Equal("P1", (string)sent[2]["CSCARD"][0]["PORTFOYNO"]);
+
+                branch.Settings(sendType: "Gün Sonu");
+                cj = new ClassJson();
+                Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'CSROLL', 0)");
+                cj.RemoteProseding_Automatic();
+
+                Assert.Equal(0, Branch.Sql("SELECT STATUS FROM BS_STORE_TRANSFER WHERE ID=6").Rows[0][0]);
+                Assert.Equal(3, branch.Received().Length);
+            }
+        }
+
+        [Fact]
+        public void Matching_mode_records_pairs_updates_through_them_and_maps_sent_refs_by_centerid()
+        {
+            using (var branch = new Branch())
+            {
+                branch.Settings(matching: "EVET");
+                var cj = new ClassJson();
+                branch.Center("_CLCARD", "[" + Branch.Customer(11, "120.01", "Yılmaz", DateTime.Now.AddMinutes(5)) + "]");
+                cj.RemoteProseding_Automatic();
+
+                var pair = Branch.Sql("SELECT TABLENAME, BRANCHID, CENTERID FROM BS_STORE_MATCHING_001").Rows.Cast<DataRow>().Single();
+                var clRef = (int)Branch.Sql("SELECT LOGICALREF FROM " + cj.shortTable("CLCARD", false)).Rows[0][0];
+                Assert.Equal(new object[] { "CLCARD", clRef, 11 }, pair.ItemArray);
+
+                branch.Center("_CLCARD", "[" + Branch.Customer(11, "120.01", "Yılmaz Gıda", DateTime.Now.AddMinutes(10)) + "]");
+                Branch.Exec("UPDATE " + cj.shortTable("CLCARD", false) + " SET ORGLOGICREF=0");
+                Branch.Exec("INSERT INTO " + cj.longTable("BSVISIT") + " (CLIENTREF, NOTES) VALUES (" + clRef + ", 'ziyaret')");
+                Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'BSVISIT', 0)");
+                cj.RemoteProseding_Automatic();
+
+                Assert.Equal(new object[] { clRef, "Yılmaz Gıda" }, Branch.Sql("SELECT LOGICALREF, DEFINITION_ FROM " + cj.shortTable("CLCARD", false)).Rows.Cast<DataRow>().Single().ItemArray);
+                Assert.Equal(11, (int)JObject.Parse(branch.Received().Single())["CLIENTREF"]);
+                Assert.Equal(3, Branch.Sql("SELECT STATUS FROM BS_STORE_TRANSFER").Rows[0][0]);
+            }
+        }
     }
 }
