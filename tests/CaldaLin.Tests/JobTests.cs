@@ -78,6 +78,12 @@ namespace CaldaLin.Tests
             Assert.NotEqual("00-00-5E-00-53-99", info.machineId);
             Assert.Contains("Şube için Mac Adresi=" + info.machineId, File.ReadAllText(file));
             Assert.Contains("Firma Dönem No=3", File.ReadAllText(file));
+
+            var eventLog = Path.Combine(dir, "eventlog");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLog);
+            File.WriteAllText(file, "[Logo Firma Tanımı]\nFirma No=7\nFirma Dönem No=3\n[Başlangıç Bilgileri]\nMağaza Nosu=4\n");
+            Assert.Equal("", new ClassJson.infoBar(dir).serverIp);
+            Assert.Contains("Kontrol Ediniz!", string.Join("\n", Directory.GetFiles(eventLog, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText)));
             Directory.Delete(dir, true);
         }
 
