@@ -7,7 +7,7 @@ namespace Ini
 {
     public class IniFile
     {
-        public string path;
+        private string path;
 
         public IniFile(string INIPath)
         {

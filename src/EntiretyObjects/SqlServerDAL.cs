@@ -20,7 +20,7 @@ namespace EntiretyObjects
 
     public class SqlServerDAL
     {
-        public const string RegistryKey = "Software\\Posmatik";
+        public const string SettingsKey = "Software\\Posmatik";
         private static SqlServerDAL instance;
         private SqlConnection connection;
         private string connString = "";
@@ -37,7 +37,7 @@ namespace EntiretyObjects
             {
                 instance = new SqlServerDAL();
             }
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryKey))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey))
             {
                 instance.GetDefinition.Path = key?.GetValue("Path") as string ?? "";
                 instance.connString = key?.GetValue("ConnectionString") as string ?? "";

@@ -35,7 +35,7 @@ namespace CaldaLin.Tests
             StartStandIn("sqlserver/bin/Debug/net10.0/SqlServerStub.dll", sqlPort, Path.Combine(Root, "sql"));
             StartStandIn("center/bin/Debug/net10.0/CenterStub.dll", centerPort, CenterFolder);
             ConnectionString = "Data Source=127.0.0.1," + sqlPort + ";Initial Catalog=LOGODB;User ID=sa;Password=sa";
-            using (var key = Registry.CurrentUser.CreateSubKey(SqlServerDAL.RegistryKey))
+            using (var key = Registry.CurrentUser.CreateSubKey(SqlServerDAL.SettingsKey))
             {
                 key.SetValue("Path", PosFolder);
                 key.SetValue("ConnectionString", ConnectionString);
