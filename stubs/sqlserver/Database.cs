@@ -193,8 +193,6 @@ class Database
         {
             null => DBNull.Value,
             DateTime d => d.ToString(DateFormat, CultureInfo.InvariantCulture),
-            bool b => b ? 1L : 0L,
-            decimal m => (double)m,
             _ => v,
         };
     }

@@ -156,13 +156,13 @@ class Session
         return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(Math.Round(ticks / 0.3));
     }
 
+    // Parameter types that CaldaLin's SqlParameters take: int, smallint, float, datetime, nvarchar, varbinary, NULL.
     object ReadValue()
     {
         byte type = U8();
         switch (type)
         {
             case 0x26: // INTN
-            case 0x68: // BITN
             case 0x6D: // FLTN
             case 0x6F: // DATETIMN
                 {
@@ -170,31 +170,15 @@ class Session
                     int len = U8();
                     if (len == 0) return null;
                     var b = Bytes(len);
-                    if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
-                    if (type == 0x6F) return len == 4 ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                                                      : FromTds(BitConverter.ToInt32(b), BitConverter.ToUInt32(b, 4));
-                    return len == 1 ? b[0] : len == 2 ? BitConverter.ToInt16(b) : len == 4 ? BitConverter.ToInt32(b) : BitConverter.ToInt64(b);
-                }
-            case 0x6A: // DECIMALN
-            case 0x6C: // NUMERICN
-                {
-                    U8(); U8();
-                    int scale = U8(), len = U8();
-                    if (len == 0) return null;
-                    int sign = U8();
-                    var mag = new System.Numerics.BigInteger(Bytes(len - 1), isUnsigned: true);
-                    return (double)mag / Math.Pow(10, scale) * (sign == 1 ? 1 : -1);
+                    if (type == 0x6D) return BitConverter.ToDouble(b);
+                    if (type == 0x6F) return FromTds(BitConverter.ToInt32(b), BitConverter.ToUInt32(b, 4));
+                    return len == 2 ? BitConverter.ToInt16(b) : len == 4 ? BitConverter.ToInt32(b) : BitConverter.ToInt64(b);
                 }
             case 0xE7: // NVARCHAR
-            case 0xEF: // NCHAR
-            case 0xA7: // BIGVARCHAR
-            case 0xAF: // BIGCHAR
             case 0xA5: // BIGVARBINARY
-            case 0xAD: // BIGBINARY
                 {
                     int max = U16();
-                    bool binary = type == 0xA5 || type == 0xAD;
-                    if (!binary) Bytes(5);
+                    if (type == 0xE7) Bytes(5);
                     byte[] b;
                     if (max == 0xFFFF)
                     {
@@ -205,14 +189,7 @@ class Session
                         int len = U16();
                         b = len == 0xFFFF ? null : Bytes(len);
                     }
-                    if (b == null || binary) return b;
-                    return (type == 0xE7 || type == 0xEF) ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
-                }
-            case 0x63: // NTEXT
-                {
-                    I32(); Bytes(5);
-                    int len = I32();
-                    return len < 0 ? null : Encoding.Unicode.GetString(Bytes(len));
+                    return (b == null || type == 0xA5) ? b : Encoding.Unicode.GetString(b);
                 }
             default:
                 throw new NotSupportedException("parameter type 0x" + type.ToString("X2"));
