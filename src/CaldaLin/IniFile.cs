@@ -45,9 +45,9 @@ namespace Ini
                 {
                     inSection = isSection(line, Section);
                 }
-                else if (inSection && (keyValue(line, Key) != null))
+                else if (inSection && (keyValue(line, Key) is string value))
                 {
-                    return keyValue(line, Key);
+                    return value;
                 }
             }
             return "";

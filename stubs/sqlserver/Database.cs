@@ -197,7 +197,7 @@ class Database
         };
     }
 
-    public static object Convert(object v, ColType type)
+    public static object ToColumnValue(object v, ColType type)
     {
         if (v == null || v is DBNull)
         {
@@ -206,13 +206,13 @@ class Database
         var inv = CultureInfo.InvariantCulture;
         return type switch
         {
-            ColType.Int => System.Convert.ToInt32(v, inv),
-            ColType.SmallInt => System.Convert.ToInt16(v, inv),
-            ColType.BigInt => System.Convert.ToInt64(v, inv),
-            ColType.Float => System.Convert.ToDouble(v, inv),
-            ColType.DateTime => DateTime.Parse(System.Convert.ToString(v, inv), inv),
-            ColType.VarBinary => v as byte[] ?? System.Text.Encoding.UTF8.GetBytes(System.Convert.ToString(v, inv)),
-            _ => System.Convert.ToString(v, inv),
+            ColType.Int => Convert.ToInt32(v, inv),
+            ColType.SmallInt => Convert.ToInt16(v, inv),
+            ColType.BigInt => Convert.ToInt64(v, inv),
+            ColType.Float => Convert.ToDouble(v, inv),
+            ColType.DateTime => DateTime.Parse(Convert.ToString(v, inv), inv),
+            ColType.VarBinary => v as byte[] ?? System.Text.Encoding.UTF8.GetBytes(Convert.ToString(v, inv)),
+            _ => Convert.ToString(v, inv),
         };
     }
 

@@ -108,23 +108,21 @@ class Session
     {
         var data = tokens.ToArray();
         byte packetId = 1;
-        for (int off = 0; off < data.Length || off == 0; off += 4088)
+        int off = 0;
+        do
         {
             int n = Math.Min(4088, data.Length - off);
-            bool last = off + n >= data.Length;
             var packet = new byte[n + 8];
             packet[0] = 0x04;
-            packet[1] = (byte)(last ? 1 : 0);
+            packet[1] = (byte)(off + n >= data.Length ? 1 : 0);
             packet[2] = (byte)((n + 8) >> 8);
             packet[3] = (byte)(n + 8);
             packet[6] = packetId++;
             Array.Copy(data, off, packet, 8, n);
             stream.Write(packet);
-            if (last)
-            {
-                break;
-            }
+            off += n;
         }
+        while (off < data.Length);
     }
 
     // ---- reading requests ----
@@ -386,7 +384,7 @@ class Session
             t.WriteByte(0xD1);
             for (int i = 0; i < row.Length; i++)
             {
-                WriteValue(t, r.Types[i], Database.Convert(row[i], r.Types[i]));
+                WriteValue(t, r.Types[i], Database.ToColumnValue(row[i], r.Types[i]));
             }
         }
     }
