@@ -809,7 +809,16 @@ namespace CaldaLin
                         int mrefer = (int)dr["REFERANSNR"];
                         string mname = ((string)dr["TABLENAME"]).Trim();
                         sqlserverdal.PutDataTable("UPDATE BS_STORE_TRANSFER SET STATUS=1 WHERE ID = " + mid);
-                        if (Convert.ToInt32(jsonPost(info.serverIp, ourTable(mrefer, mname, info.machineId))) > 0)
+                        int sonuc = 0;
+                        try
+                        {
+                            sonuc = Convert.ToInt32(jsonPost(info.serverIp, ourTable(mrefer, mname, info.machineId)));
+                        }
+                        catch (Exception ex)
+                        {
+                            Err.WriteEventLogEntry("-> Belge: " + mname + " ,Referans: " + mrefer + "\r\n" + ex.Message, System.Diagnostics.EventLogEntryType.Warning);
+                        }
+                        if (sonuc > 0)
                         {
                             sqlserverdal.PutDataTable("UPDATE BS_STORE_TRANSFER SET STATUS=3 WHERE ID = " + mid);
                         }
@@ -1085,17 +1094,21 @@ namespace CaldaLin
                                     var get = BranchMessage_REFERANSNR((JArray)myObject["Data"], item1);
                                     if (get.Count != 0)
                                     {
-                                        webPageProsecc(item.tableName, komut.Change, get);
-                                        makeTransBranchMessage(item1);
+                                        if (!webPageProsecc(item.tableName, komut.Change, get))
+                                        {
+                                            makeTransBranchMessage(item1);
+                                        }
                                     }
                                 }
                             }
                             else
                             {
-                                webPageProsecc(item.tableName, komut.Full, null);
-                                foreach (var item1 in item.Ids)
+                                if (!webPageProsecc(item.tableName, komut.Full, null))
                                 {
-                                    makeTransBranchMessage(item1);
+                                    foreach (var item1 in item.Ids)
+                                    {
+                                        makeTransBranchMessage(item1);
+                                    }
                                 }
                             }
                         }
@@ -1114,17 +1127,21 @@ namespace CaldaLin
                                     var get = BranchMessage_REFERANSNR((JArray)myObject["Data"], item1);
                                     if (get.Count != 0)
                                     {
-                                        webPageProsecc(item.tableName, komut.Change, get);
-                                        makeTransBranchMessage(item1);
+                                        if (!webPageProsecc(item.tableName, komut.Change, get))
+                                        {
+                                            makeTransBranchMessage(item1);
+                                        }
                                     }
                                 }
                             }
                             else
                             {
-                                webPageProsecc(item.tableName, komut.Full, null);
-                                foreach (var item1 in item.Ids)
+                                if (!webPageProsecc(item.tableName, komut.Full, null))
                                 {
-                                    makeTransBranchMessage(item1);
+                                    foreach (var item1 in item.Ids)
+                                    {
+                                        makeTransBranchMessage(item1);
+                                    }
                                 }
                             }
                         }
@@ -1143,17 +1160,21 @@ namespace CaldaLin
                                     var get = BranchMessage_CODE((JArray)myObject["Data"], item1);
                                     if (get.Count != 0)
                                     {
-                                        webPageProsecc(item.tableName, komut.Change, get);
-                                        makeTransBranchMessage(item1);
+                                        if (!webPageProsecc(item.tableName, komut.Change, get))
+                                        {
+                                            makeTransBranchMessage(item1);
+                                        }
                                     }
                                 }
                             }
                             else
                             {
-                                webPageProsecc(item.tableName, komut.Full, null);
-                                foreach (var item1 in item.Ids)
+                                if (!webPageProsecc(item.tableName, komut.Full, null))
                                 {
-                                    makeTransBranchMessage(item1);
+                                    foreach (var item1 in item.Ids)
+                                    {
+                                        makeTransBranchMessage(item1);
+                                    }
                                 }
                             }
                         }
@@ -1172,7 +1193,16 @@ namespace CaldaLin
                         int mrefer = (int)dr["REFERANSNR"];
                         string mname = ((string)dr["TABLENAME"]).Trim();
                         sqlserverdal.PutDataTable("UPDATE BS_STORE_TRANSFER SET STATUS=1 WHERE ID = " + mid);
-                        if (Convert.ToInt32(jsonPost(info.serverIp, ourTable(mrefer, mname, info.machineId))) > 0)
+                        int sonuc = 0;
+                        try
+                        {
+                            sonuc = Convert.ToInt32(jsonPost(info.serverIp, ourTable(mrefer, mname, info.machineId)));
+                        }
+                        catch (Exception ex)
+                        {
+                            Err.WriteEventLogEntry("-> Belge: " + mname + " ,Referans: " + mrefer + "\r\n" + ex.Message, System.Diagnostics.EventLogEntryType.Warning);
+                        }
+                        if (sonuc > 0)
                         {
                             sqlserverdal.PutDataTable("UPDATE BS_STORE_TRANSFER SET STATUS=3 WHERE ID = " + mid);
                         }
@@ -1265,7 +1295,7 @@ namespace CaldaLin
                         }
                         else if (col.DataType == typeof(double))
                         {
-                            myData = RoundToNearest(float.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]), NumberStyles.Float, CultureInfo.InvariantCulture), 5);
+                            myData = RoundToNearest(double.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]), NumberStyles.Float, CultureInfo.InvariantCulture), 5);
                         }
                         else if (col.DataType == typeof(byte[]))
                         {
@@ -1364,7 +1394,7 @@ namespace CaldaLin
                                 }
                                 else
                                 {
-                                    myData = RoundToNearest(float.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]), NumberStyles.Float, CultureInfo.InvariantCulture), 5);
+                                    myData = RoundToNearest(double.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]), NumberStyles.Float, CultureInfo.InvariantCulture), 5);
                                 }
                             }
                             else if (col.DataType == typeof(byte[]))
@@ -1458,7 +1488,7 @@ namespace CaldaLin
                                 }
                                 else if (col.DataType == typeof(double))
                                 {
-                                    myData = RoundToNearest(float.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]),
+                                    myData = RoundToNearest(double.Parse(ParseSimple(jtoken[col.ColumnName]) == string.Empty ? "0" : ParseSimple(jtoken[col.ColumnName]),
                                         NumberStyles.Float, CultureInfo.InvariantCulture), 5);
                                 }
                                 else if (col.DataType == typeof(byte[]))

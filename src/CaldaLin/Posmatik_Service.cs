@@ -30,21 +30,29 @@ namespace CaldaLin
         {
             do
             {
-                if (classjson.isLogin)
+                try
                 {
-                    if (classjson.info.TransType.Contains("MANUEL"))
+                    if (classjson.isLogin)
                     {
-                        classjson.RemoteProseding_Manuel();
+                        if (classjson.info.TransType.Contains("MANUEL"))
+                        {
+                            classjson.RemoteProseding_Manuel();
+                        }
+                        else
+                        {
+                            classjson.RemoteProseding_Automatic();
+                        }
                     }
                     else
                     {
-                        classjson.RemoteProseding_Automatic();
+                        Err.WriteEventLogEntry("MSSQL Login false", EventLogEntryType.Warning);
+                        classjson = new ClassJson();
                     }
                 }
-                else
+                catch (Exception ex)
                 {
-                    Err.WriteEventLogEntry("MSSQL Login false", EventLogEntryType.Warning);
-                    classjson = new ClassJson();
+                    Err.WriteEventLogEntry("sil " + ex.Message, EventLogEntryType.Error);
+                    classjson.isLogin = false;
                 }
 
                 Thread.Sleep(15000);

@@ -21,7 +21,7 @@ namespace CaldaLin.Tests
     public sealed class Branch : IDisposable
     {
         public readonly string Root, PosFolder, CenterFolder, EventLogFolder, ConnectionString;
-        readonly int centerPort;
+        readonly int sqlPort, centerPort;
         readonly List<Process> standIns = new List<Process>();
 
         public Branch()
@@ -30,9 +30,9 @@ namespace CaldaLin.Tests
             PosFolder = Directory.CreateDirectory(Path.Combine(Root, "posmatik")).FullName;
             CenterFolder = Directory.CreateDirectory(Path.Combine(Root, "center")).FullName;
             EventLogFolder = Path.Combine(Root, "eventlog");
-            int sqlPort = FreePort();
+            sqlPort = FreePort();
             centerPort = FreePort();
-            StartStandIn("sqlserver/bin/Debug/net10.0/SqlServerStub.dll", sqlPort, Path.Combine(Root, "sql"));
+            StartSqlServer();
             StartStandIn("center/bin/Debug/net10.0/CenterStub.dll", centerPort, CenterFolder);
             ConnectionString = "Data Source=127.0.0.1," + sqlPort + ";Initial Catalog=LOGODB;User ID=sa;Password=sa";
             using (var key = Registry.CurrentUser.CreateSubKey(SqlServerDAL.SettingsKey))
@@ -89,6 +89,17 @@ namespace CaldaLin.Tests
                 {
                 }
             }
+        }
+
+        public void StartSqlServer()
+        {
+            StartStandIn("sqlserver/bin/Debug/net10.0/SqlServerStub.dll", sqlPort, Path.Combine(Root, "sql"));
+        }
+
+        public void StopSqlServer()
+        {
+            standIns[0].Kill();
+            standIns[0].WaitForExit(5000);
         }
 
         public static string At(DateTime d)

@@ -51,6 +51,26 @@ namespace CaldaLin.Tests
                     Assert.True(TableExists(branch.ConnectionString, "BS_STORE_MESSAGES"));
                     Assert.True(TableExists(branch.ConnectionString, "BS_STORE_TRANSFER"));
                     Thread.Sleep(1000);
+
+                    branch.StopSqlServer();
+                    for (until = DateTime.Now.AddSeconds(40); !branch.EventLog().Contains("sil ") && DateTime.Now < until; Thread.Sleep(300))
+                    {
+                    }
+                    Assert.Contains("sil ", branch.EventLog());
+                    Assert.False(service.HasExited);
+
+                    branch.StartSqlServer();
+                    SqlConnection.ClearAllPools();
+                    using (var conn = new SqlConnection(branch.ConnectionString))
+                    {
+                        conn.Open();
+                        new SqlCommand("INSERT INTO LG_001_CLCARD (CODE, ORGLOGICREF) VALUES ('C1', 11); INSERT INTO LG_001_01_BSVISIT (CLIENTREF, NOTES) VALUES (1, 'ziyaret');"
+                            + " INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'BSVISIT', 0)", conn).ExecuteNonQuery();
+                    }
+                    for (until = DateTime.Now.AddSeconds(60); branch.Received().Length == 0 && DateTime.Now < until; Thread.Sleep(300))
+                    {
+                    }
+                    Assert.Single(branch.Received());
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(30000));
                 }
@@ -141,7 +161,7 @@ namespace CaldaLin.Tests
                 branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay", soon) + ", " + Branch.Item(502, "ITM0002", "Eski", DateTime.Now.AddDays(-1)) + "]");
                 branch.Center("_CLCARD", "[" + Branch.Customer(11, "120.01", "Yılmaz Market", soon) + "]");
                 branch.Center("_PRICEDOCUMENT", "[{\"LOGICALREF\": 3, \"USER_DOC_NUMBER\": \"F7\", \"DESCRIPTION\": \"Aralık\", \"BRANCH\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(soon) + "\","
-                    + "\"BS_PRICE_TRAN_LINES\": [{\"LOGICALREF\": 5, \"STOCK_REFERANSNR\": 501, \"PRICE\": 47.5}]}]");
+                    + "\"BS_PRICE_TRAN_LINES\": [{\"LOGICALREF\": 5, \"STOCK_REFERANSNR\": 501, \"PRICE\": 123456.78}]}]");
 
                 cj.RemoteProseding_Automatic();
 
@@ -158,8 +178,8 @@ namespace CaldaLin.Tests
                 Assert.Equal(1, Branch.Sql("SELECT * FROM " + cj.shortTable("DEFNFLDSCARDV", false) + " WHERE PARENTREF=" + itemRef).Rows.Count);
                 Assert.Equal("Yılmaz Market", Branch.Sql("SELECT DEFINITION_ FROM " + cj.shortTable("CLCARD", false) + " WHERE ORGLOGICREF=11").Rows[0][0]);
                 var header = Branch.Sql("SELECT USER_DOC_NUMBER FROM POSDB.dbo.BS_PRICE_TRAN_HEADRES").Rows[0];
-                var line = Branch.Sql("SELECT HEADER_CODE, STOCK_REFERANSNR, STOCK_CODE FROM POSDB.dbo.BS_PRICE_TRAN_LINES").Rows[0];
-                Assert.Equal(new object[] { "10001", "10001", itemRef, item["CODE"] }, new[] { header[0], line[0], line[1], line[2] });
+                var line = Branch.Sql("SELECT HEADER_CODE, STOCK_REFERANSNR, STOCK_CODE, PRICE FROM POSDB.dbo.BS_PRICE_TRAN_LINES").Rows[0];
+                Assert.Equal(new object[] { "10001", "10001", itemRef, item["CODE"], 123456.78 }, new[] { header[0], line[0], line[1], line[2], line[3] });
                 Assert.NotEqual(dateBefore, Branch.Sql("SELECT DATE_ FROM BS_STORE_MESSAGES WHERE CONTENT='_ITEMSFORDESCKTOP'").Rows[0][0]);
 
                 branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay 1 kg", DateTime.Now.AddMinutes(10)) + "]");
@@ -179,15 +199,20 @@ namespace CaldaLin.Tests
                 branch.Settings(transType: "MANUEL");
                 var cj = new ClassJson();
                 var old = DateTime.Now.AddDays(-3);
-                branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay", old) + ", " + Branch.Item(502, "ITM0002", "Şeker", old) + "]");
+                Func<int, int> pending = b => cj.getMessage(cj.info.serverIp, "getjsonresult", new System.Collections.Generic.Dictionary<string, object>
+                    { { "progrestype", "_BRANCHMESSAGES" }, { "Date", ClassJson.beginDateTime }, { "extraQuery", " AND BRANCH=" + b } })["Data"].Count();
                 branch.Center("_BRANCHMESSAGES", "[{\"ID\": 1, \"BRANCH\": 1, \"TABLENAME\": \"MATERIAL\", \"COMMAND\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(old) + "\", \"BS_BRANCH_CONTENT\": [{\"MESSAGEID\": 1, \"REFERANSNR\": 501, \"CODE\": \"ITM0001\"}]},"
                     + "{\"ID\": 2, \"BRANCH\": 2, \"TABLENAME\": \"MATERIAL\", \"COMMAND\": 1, \"CAPIBLOCK_MODIFIEDDATE\": \"" + Branch.At(old) + "\", \"BS_BRANCH_CONTENT\": [{\"MESSAGEID\": 2, \"REFERANSNR\": 502, \"CODE\": \"ITM0002\"}]}]");
+                branch.Center("_ITEMSFORDESCKTOP", "[");
+                cj.RemoteProseding_Manuel();
 
+                Assert.Equal(0, Branch.Sql("SELECT * FROM " + cj.shortTable("ITEMS", false)).Rows.Count);
+                Assert.Equal(1, pending(1));
+
+                branch.Center("_ITEMSFORDESCKTOP", "[" + Branch.Item(501, "ITM0001", "Çay", old) + ", " + Branch.Item(502, "ITM0002", "Şeker", old) + "]");
                 cj.RemoteProseding_Manuel();
 
                 Assert.Equal(501, Branch.Sql("SELECT ORGLOGICREF FROM " + cj.shortTable("ITEMS", false)).Rows.Cast<DataRow>().Single()[0]);
-                Func<int, int> pending = b => cj.getMessage(cj.info.serverIp, "getjsonresult", new System.Collections.Generic.Dictionary<string, object>
-                    { { "progrestype", "_BRANCHMESSAGES" }, { "Date", ClassJson.beginDateTime }, { "extraQuery", " AND BRANCH=" + b } })["Data"].Count();
                 Assert.Equal(0, pending(1));
                 Assert.Equal(1, pending(2));
             }
@@ -205,6 +230,7 @@ namespace CaldaLin.Tests
                 Branch.Exec("INSERT INTO " + cj.shortTable("ITEMS", false) + " (CODE, ORGLOGICREF) VALUES ('I1', 501)");
                 insert("BSVISIT", "CLIENTREF, NOTES", "2, 'eşleşmemiş cari'");
                 insert("INVOICE", "TRCODE, FICHENO, CLIENTREF, SALESMANREF, NETTOTAL", "8, 'F1', 1, 0, 10.5");
+                insert("INVOICE", "TRCODE, FICHENO, CLIENTREF, SALESMANREF, NETTOTAL", "8, 'F2', 1, 0, 4");
                 insert("STFICHE", "TRCODE, FICHENO, INVOICEREF, CLIENTREF", "8, 'F1', 1, 1");
                 insert("STFICHE", "TRCODE, FICHENO, INVOICEREF, CLIENTREF", "8, 'S2', 0, 1");
                 insert("STLINE", "STOCKREF, LINETYPE, IOCODE, STFICHEREF, INVOICEREF, CLIENTREF, AMOUNT", "1, 0, 4, 1, 1, 1, 2");
@@ -218,11 +244,11 @@ namespace CaldaLin.Tests
                     insert("CLFLINE", "CLIENTREF, SOURCEFREF, MODULENR, AMOUNT", "1, 1, " + module + ", 10.5");
                     insert("PAYTRANS", "CARDREF, FICHEREF, MODULENR, TOTAL", "1, 1, " + module + ", 10.5");
                 }
-                Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'BSVISIT', 0), (1, 'INVOICE', 0), (2, 'STFICHE', 0), (1, 'CSROLL', 0), (99, 'BSVISIT', 0)");
+                Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'BSVISIT', 0), (2, 'INVOICE', 0), (1, 'INVOICE', 0), (2, 'STFICHE', 0), (1, 'CSROLL', 0), (99, 'BSVISIT', 0)");
 
                 cj.RemoteProseding_Automatic();
 
-                Assert.Equal(new[] { "1:2", "2:3", "3:3", "4:3" }, Branch.Sql("SELECT ID, STATUS FROM BS_STORE_TRANSFER ORDER BY ID").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1]));
+                Assert.Equal(new[] { "1:2", "2:2", "3:3", "4:3", "5:3" }, Branch.Sql("SELECT ID, STATUS FROM BS_STORE_TRANSFER ORDER BY ID").Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1]));
                 Assert.Contains("LOGICALREF=2", branch.EventLog());
                 var sent = branch.Received().Select(JObject.Parse).ToArray();
                 Assert.Equal(new[] { "INVOICE", "STFICHE", "CSROLL" }, sent.Select(d => (string)d["TABLE_NAME"]));
@@ -235,7 +261,7 @@ namespace CaldaLin.Tests
                 Branch.Exec("INSERT INTO BS_STORE_TRANSFER (REFERANSNR, TABLENAME, STATUS) VALUES (1, 'CSROLL', 0)");
                 cj.RemoteProseding_Automatic();
 
-                Assert.Equal(0, Branch.Sql("SELECT STATUS FROM BS_STORE_TRANSFER WHERE ID=6").Rows[0][0]);
+                Assert.Equal(0, Branch.Sql("SELECT STATUS FROM BS_STORE_TRANSFER WHERE ID=7").Rows[0][0]);
                 Assert.Equal(3, branch.Received().Length);
             }
         }
