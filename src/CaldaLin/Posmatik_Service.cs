@@ -52,7 +52,6 @@ namespace CaldaLin
                 catch (Exception ex)
                 {
                     Err.WriteEventLogEntry("sil " + ex.Message, EventLogEntryType.Error);
-                    classjson.isLogin = false;
                 }
 
                 Thread.Sleep(15000);

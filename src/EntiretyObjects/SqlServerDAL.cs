@@ -128,6 +128,11 @@ namespace EntiretyObjects
             using (var cmd = new SqlCommand(sql, connection))
             {
                 cmd.Parameters.AddRange(parameters);
+                // Bağlantı koptuysa kapanmıştır; okumada SqlDataAdapter açtığı gibi yazmada da açılır.
+                if (connection.State == ConnectionState.Closed)
+                {
+                    connection.Open();
+                }
                 return cmd.ExecuteNonQuery();
             }
         }
