@@ -31,7 +31,7 @@ namespace CaldaLin.Tests
         }
 
         [Fact]
-        public void Service_starts_under_mono_service_and_stops_on_sigterm()
+        public void Service_starts_under_mono_service_outlives_a_sql_server_restart_and_stops_on_sigterm()
         {
             using (var branch = new Branch())
             {
