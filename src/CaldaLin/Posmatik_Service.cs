@@ -14,8 +14,6 @@ namespace CaldaLin
 {
     public partial class Posmatik_Service : ServiceBase
     {
-        int i = 0;
-        int j = 0;
         private Thread myThread ;
         private bool tekrar = true;
         private ClassJson classjson;
@@ -26,7 +24,7 @@ namespace CaldaLin
         }
 
         
-        private void sil()
+        private void serviceLoop()
         {
             do
             {
@@ -51,7 +49,7 @@ namespace CaldaLin
                 }
                 catch (Exception ex)
                 {
-                    Err.WriteEventLogEntry("sil " + ex.Message, EventLogEntryType.Error);
+                    Err.WriteEventLogEntry("serviceLoop " + ex.Message, EventLogEntryType.Error);
                 }
 
                 Thread.Sleep(15000);
@@ -84,7 +82,7 @@ namespace CaldaLin
         {
             {
                 Console.WriteLine("initThread");
-                myThread = new Thread(new ThreadStart(this.sil));
+                myThread = new Thread(new ThreadStart(this.serviceLoop));
                 
                 myThread.Start();
 

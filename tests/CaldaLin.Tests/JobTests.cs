@@ -53,10 +53,10 @@ namespace CaldaLin.Tests
                     Thread.Sleep(1000);
 
                     branch.StopSqlServer();
-                    for (until = DateTime.Now.AddSeconds(40); !branch.EventLog().Contains("sil ") && DateTime.Now < until; Thread.Sleep(300))
+                    for (until = DateTime.Now.AddSeconds(40); !branch.EventLog().Contains("serviceLoop ") && DateTime.Now < until; Thread.Sleep(300))
                     {
                     }
-                    Assert.Contains("sil ", branch.EventLog());
+                    Assert.Contains("serviceLoop ", branch.EventLog());
                     Assert.False(service.HasExited);
 
                     branch.StartSqlServer();
