@@ -233,7 +233,7 @@ namespace CaldaLin
             DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             dtDateTime = dtDateTime.AddMilliseconds(long.Parse(json));
             nvDate = dtDateTime.ToLocalTime();
-            return new DateTime(nvDate.Year, nvDate.Month, nvDate.Day); ;
+            return new DateTime(nvDate.Year, nvDate.Month, nvDate.Day);
         }
 
         public string date_format_long = "MM/dd/yyyy HH:mm:ss";
@@ -390,7 +390,7 @@ namespace CaldaLin
                 });
                 Func<int, int> slsCk = ((Logicalref) =>
                  {
-                     var dbName = (string)sqlserverdal.GetDefinition.FirmInfo.DBNAME;
+                     var dbName = sqlserverdal.GetDefinition.FirmInfo.DBNAME;
                      var sqlCard = "SELECT ORGLOGICREF FROM " + dbName + ".dbo.LG_SLSMAN WITH (NOLOCK) WHERE LOGICALREF=" + Logicalref;
                      try
                      {
@@ -402,8 +402,7 @@ namespace CaldaLin
                      }
                  });
 
-                var ErrStr = ""
- ;
+                var ErrStr = "";
                 if (!info.Matching)
                 {
                     ErrStr = "( {0} ) Tablosunda {1}'e atanacak {2} ORGLOGICREF değeri sifir, Şubede {2} LOGICALREF={3} kontrol ediniz, (çözüm ORGLOGICREF'e Merkezdeki refi ata) ";
@@ -674,35 +673,34 @@ namespace CaldaLin
                 , { "", "" }
             };
             thisTables[2, 1] = "BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr;
-            string[,] xs = thisTables;
             bool createTable = true;
             SqlCommand cmdtbl = new SqlCommand();
             cmdtbl.Connection = sqlserverdal.GetConnection();
-            for (int i = 0; i < xs.GetLength(0); i++)
+            for (int i = 0; i < thisTables.GetLength(0); i++)
             {
-                string cmdS = " IF OBJECT_ID (N'" + xs[i, 0] + ".dbo." + xs[i, 1] + "', N'U') IS NOT NULL"
+                string cmdS = " IF OBJECT_ID (N'" + thisTables[i, 0] + ".dbo." + thisTables[i, 1] + "', N'U') IS NOT NULL"
                               + " SELECT 1 AS res ELSE SELECT 0 AS res;";
                 cmdtbl.Parameters.Clear();
                 cmdtbl.CommandText = cmdS;
                 int reslt = (int)cmdtbl.ExecuteScalar();
                 if (reslt == 0)
                 {
-                    if (xs[i, 1].Contains("BS_STORE_MESSAGES"))
+                    if (thisTables[i, 1].Contains("BS_STORE_MESSAGES"))
                     {
-                        cmdtbl.CommandText = "CREATE TABLE " + xs[i, 0] + ".dbo." + xs[i, 1] + " (CONTENT nchar(30), STATUS nchar(15), DATE_ DATETIME, RECORDCOUNT int)";
+                        cmdtbl.CommandText = "CREATE TABLE " + thisTables[i, 0] + ".dbo." + thisTables[i, 1] + " (CONTENT nchar(30), STATUS nchar(15), DATE_ DATETIME, RECORDCOUNT int)";
                     }
-                    if (xs[i, 1].Contains("BS_STORE_TRANSFER"))
+                    if (thisTables[i, 1].Contains("BS_STORE_TRANSFER"))
                     {
-                        cmdtbl.CommandText = "CREATE TABLE " + xs[i, 0] + ".dbo." + xs[i, 1] + " (ID INTEGER IDENTITY (1,1) PRIMARY KEY, REFERANSNR INTEGER, TABLENAME NCHAR(25), STATUS integer)";
+                        cmdtbl.CommandText = "CREATE TABLE " + thisTables[i, 0] + ".dbo." + thisTables[i, 1] + " (ID INTEGER IDENTITY (1,1) PRIMARY KEY, REFERANSNR INTEGER, TABLENAME NCHAR(25), STATUS integer)";
                     }
-                    if (xs[i, 1].Contains("BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr))
+                    if (thisTables[i, 1].Contains("BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr))
                     {
-                        cmdtbl.CommandText = "CREATE TABLE " + xs[i, 0] + ".dbo.BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr + " (ID INTEGER IDENTITY (1,1) PRIMARY KEY, TABLENAME [nvarchar](21) NULL, BRANCHID [int] NOT NULL, CONSTRAINT IMATCHING_1 UNIQUE ([TABLENAME], [BRANCHID] ),CONSTRAINT IMATCHING_2 UNIQUE ([TABLENAME], [CENTERID] ),CENTERID [int] NOT NULL)";
+                        cmdtbl.CommandText = "CREATE TABLE " + thisTables[i, 0] + ".dbo.BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr + " (ID INTEGER IDENTITY (1,1) PRIMARY KEY, TABLENAME [nvarchar](21) NULL, BRANCHID [int] NOT NULL, CONSTRAINT IMATCHING_1 UNIQUE ([TABLENAME], [BRANCHID] ),CONSTRAINT IMATCHING_2 UNIQUE ([TABLENAME], [CENTERID] ),CENTERID [int] NOT NULL)";
                     }
                     cmdtbl.ExecuteNonQuery();
                 }
 
-                if (xs[i, 1].Contains("BS_STORE_MESSAGES"))
+                if (thisTables[i, 1].Contains("BS_STORE_MESSAGES"))
                 {
                     List<string> BSTABLE = new List<string>
                     {
@@ -731,7 +729,6 @@ namespace CaldaLin
                                 };
                                 for (int m = 0; m < 4; m++)
                                 {
-                                    new object[] { param[m, 0], null }[1] = param[m, 1];
                                     SqlParameter p = new SqlParameter((string)param[m, 0], param[m, 1]);
                                     cmdtbl.Parameters.Add(p);
                                 }
@@ -781,8 +778,7 @@ namespace CaldaLin
                 }
                 else
                 {
-                    var ddd = DateTime.Now;
-                    Err.WriteEventLogEntry(ddd.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
+                    Err.WriteEventLogEntry(DateTime.Now.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
                 }
                 if (Checked)
                 {
@@ -896,9 +892,8 @@ namespace CaldaLin
             Func<string, komut, dynamic, bool> webPageProsecc = ((TableName, Komut, Ids) =>
             {
                 var isOffLine = false;
-                Dictionary<string, object> myMessageBox = new Dictionary<string, object>();
                 //begin ITEMSFORDESCKTOP
-                myMessageBox = new Dictionary<string, object>();
+                Dictionary<string, object> myMessageBox = new Dictionary<string, object>();
                 myMessageBox.Add("mykey", "YOUR_API_KEY");
                 myMessageBox.Add("machine_id", info.machineId);
                 myMessageBox.Add("Date", beginDateTime);
@@ -922,8 +917,7 @@ namespace CaldaLin
                     }
                     else
                     {
-                        DateTime ddd = DateTime.Now;
-                        Err.WriteEventLogEntry(ddd.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
+                        Err.WriteEventLogEntry(DateTime.Now.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
                         isOffLine = true;
                     }
                 }
@@ -948,8 +942,7 @@ namespace CaldaLin
                     }
                     else
                     {
-                        DateTime ddd = DateTime.Now;
-                        Err.WriteEventLogEntry(ddd.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
+                        Err.WriteEventLogEntry(DateTime.Now.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
                         isOffLine = true;
                     }
                 }
@@ -974,8 +967,7 @@ namespace CaldaLin
                     }
                     else
                     {
-                        DateTime ddd = DateTime.Now;
-                        Err.WriteEventLogEntry(ddd.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
+                        Err.WriteEventLogEntry(DateTime.Now.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
                         isOffLine = true;
                     }
                 }
@@ -996,8 +988,7 @@ namespace CaldaLin
             JObject myObject = getMessage(info.serverIp, "getjsonresult", myMessageBox);
             if (myObject == null)
             {
-                DateTime ddd = DateTime.Now;
-                Err.WriteEventLogEntry(ddd.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
+                Err.WriteEventLogEntry(DateTime.Now.ToString() + "\r\n Off-Line", System.Diagnostics.EventLogEntryType.Warning);
                 return;
             }
             //--------------------------------------------------
@@ -1250,9 +1241,6 @@ namespace CaldaLin
             SqlCommand myCommand = new SqlCommand();
             myCommand.Connection = db;
             myCommand.Transaction = transaction;
-            myCommand.Parameters.Clear();
-            fieldName = string.Empty;
-            valueName = string.Empty;
             Func<DataTable> getPosColumns = () =>
             {
                 string sql = "SELECT TOP 1 * FROM POSDB.dbo." + enumtable.ToString() + " WITH (NOLOCK) ";
@@ -1354,9 +1342,6 @@ namespace CaldaLin
             SqlCommand myCommand = new SqlCommand();
             myCommand.Connection = db;
             myCommand.Transaction = transaction;
-            myCommand.Parameters.Clear();
-            fieldName = string.Empty;
-            valueName = string.Empty;
             try
             {
                 foreach (DataColumn col in objDataSet.Tables[(int)enumtable].Columns)
@@ -1525,7 +1510,7 @@ namespace CaldaLin
                 }
                 Commands = Commands.Substring(0, Commands.LastIndexOf(","));
                 myCommand.CommandText = ("UPDATE " + shortTable(enumtable.ToString(), false) + " SET " + Commands + " WHERE LOGICALREF=" + Lref);
-                return ((Convert.ToInt32(myCommand.ExecuteNonQuery()) > 0) ? true : false);
+                return myCommand.ExecuteNonQuery() > 0;
             }
             catch (Exception ex)
             {
@@ -1662,7 +1647,7 @@ namespace CaldaLin
                 {
                     vCode = sqlserverdal.GetDataTable("SELECT MAX(USER_DOC_NUMBER) mcode FROM POSDB.dbo.BS_PRICE_TRAN_HEADRES  WITH (NOLOCK) "
                                                 + (Where.Length > 0 ? "WHERE " + Where : " "))
-                        .Rows[0][0].ToString().Trim().ToString();
+                        .Rows[0][0].ToString().Trim();
                 }
                 catch (Exception)
                 {
@@ -1681,7 +1666,7 @@ namespace CaldaLin
                 {
                     vCode = sqlserverdal.GetDataTable("SELECT MAX(" + CodeName + ") mcode FROM " + shortTable(enumtable.ToString(), false) + " WITH (NOLOCK) "
                                                    + (Where.Length > 0 ? "WHERE " + Where : " "))
-                        .Rows[0][0].ToString().Trim().ToString();
+                        .Rows[0][0].ToString().Trim();
                 }
                 catch (Exception)
                 {
@@ -1699,7 +1684,7 @@ namespace CaldaLin
                 try
                 {
                     vCode = sqlserverdal.GetDataTable("SELECT " + CodeName + " FROM " + shortTable(enumtable.ToString(), false) + " WITH (NOLOCK) WHERE " + CodeName + "=" + QuotedStr(Kod))
-                        .Rows[0][0].ToString().Trim().ToString();
+                        .Rows[0][0].ToString().Trim();
                 }
                 catch (Exception)
                 {
@@ -1809,11 +1794,11 @@ namespace CaldaLin
                             {
                                 if (!info.Matching)
                                 {
-                                    itemCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("ITEMS", false) + " WITH (NOLOCK) WHERE ORGLOGICREF<>" + jsonMainNode[i]["LOGICALREF"] + " AND CODE=" + QuotedStr(ParseSimple(jsonMainNode[i]["CODE"].ToString()))).Rows[0][0].ToString().Trim().ToString();
+                                    itemCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("ITEMS", false) + " WITH (NOLOCK) WHERE ORGLOGICREF<>" + jsonMainNode[i]["LOGICALREF"] + " AND CODE=" + QuotedStr(ParseSimple(jsonMainNode[i]["CODE"].ToString()))).Rows[0][0].ToString().Trim();
                                 }
                                 else
                                 {
-                                    itemCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("ITEMS", false) + " WITH (NOLOCK) WHERE LOGICALREF<>" + itemReference + " AND CODE=" + QuotedStr(ParseSimple(jsonMainNode[i]["CODE"].ToString()))).Rows[0][0].ToString().Trim().ToString();
+                                    itemCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("ITEMS", false) + " WITH (NOLOCK) WHERE LOGICALREF<>" + itemReference + " AND CODE=" + QuotedStr(ParseSimple(jsonMainNode[i]["CODE"].ToString()))).Rows[0][0].ToString().Trim();
                                 }
                             }
                             catch (Exception)
@@ -1953,11 +1938,11 @@ namespace CaldaLin
                             {
                                 if (!info.Matching)
                                 {
-                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE ORGLOGICREF=" + jsonMainNode[i]["LOGICALREF"]).Rows[0][0].ToString().Trim().ToString();
+                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE ORGLOGICREF=" + jsonMainNode[i]["LOGICALREF"]).Rows[0][0].ToString().Trim();
                                 }
                                 else
                                 {
-                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE LOGICALREF=" + clCardRef).Rows[0][0].ToString().Trim().ToString();
+                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE LOGICALREF=" + clCardRef).Rows[0][0].ToString().Trim();
                                 }
                             }
                             catch (Exception)
