@@ -117,11 +117,11 @@ namespace CaldaLin
                 NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 foreach (NetworkInterface ni in networkInterfaces)
                 {
-                    var macAddrss = ni.GetPhysicalAddress();
-                    if ((NetworkInterfaceType.Tunnel != ni.NetworkInterfaceType) && (!string.IsNullOrEmpty(macAddrss.ToString())))
+                    var physicalAddress = ni.GetPhysicalAddress();
+                    if ((NetworkInterfaceType.Tunnel != ni.NetworkInterfaceType) && (!string.IsNullOrEmpty(physicalAddress.ToString())))
                     {
-                        string macAdrses = string.Join("-", (from z in ni.GetPhysicalAddress().GetAddressBytes() select z.ToString("X2")).ToArray());
-                        MacAddresslist.Add(macAdrses);
+                        string macText = string.Join("-", (from z in ni.GetPhysicalAddress().GetAddressBytes() select z.ToString("X2")).ToArray());
+                        MacAddresslist.Add(macText);
                     }
                 }
                 return MacAddresslist.ToArray();
@@ -133,11 +133,11 @@ namespace CaldaLin
                 NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 foreach (NetworkInterface ni in networkInterfaces)
                 {
-                    var macAddrss = ni.GetPhysicalAddress();
-                    if ((NetworkInterfaceType.Tunnel != ni.NetworkInterfaceType) && (!string.IsNullOrEmpty(macAddrss.ToString())))
+                    var physicalAddress = ni.GetPhysicalAddress();
+                    if ((NetworkInterfaceType.Tunnel != ni.NetworkInterfaceType) && (!string.IsNullOrEmpty(physicalAddress.ToString())))
                     {
-                        string macAdrses = string.Join("-", (from z in ni.GetPhysicalAddress().GetAddressBytes() select z.ToString("X2")).ToArray());
-                        MacAddress += string.Format("{0}", macAdrses);
+                        string macText = string.Join("-", (from z in ni.GetPhysicalAddress().GetAddressBytes() select z.ToString("X2")).ToArray());
+                        MacAddress += string.Format("{0}", macText);
                         break;
                     }
                 }
@@ -360,7 +360,7 @@ namespace CaldaLin
             Func<string, DataColumn, DataRow, List<string>, object> refValue = ((aTbl, aCol, aDr, aErrorLst) =>
             {
 
-                Func<enumTables?, int, bool, int> refCk = ((enumtable, BranchId, slsman) =>
+                Func<enumTables?, int, bool, int> matchingRefCk = ((enumtable, BranchId, slsman) =>
                 {
                     var lgTab = slsman ? "LG_SLSMAN" : enumtable.ToString();
                     var bs_stores = "BS_STORE_MATCHING_" + sqlserverdal.GetDefinition.FirmInfo.Firmnr;
@@ -376,7 +376,7 @@ namespace CaldaLin
 
                 });
 
-                Func<enumTables, int, int> RefCk = ((enumtable, Logicalref) =>
+                Func<enumTables, int, int> orgRefCk = ((enumtable, Logicalref) =>
                 {
                     var sqlCard = "SELECT ORGLOGICREF FROM " + shortTable(enumtable.ToString(), false) + " WITH (NOLOCK) WHERE LOGICALREF=" + Logicalref;
                     try
@@ -419,11 +419,11 @@ namespace CaldaLin
                     {
                         if (!info.Matching)
                         {
-                            value = RefCk(enumTables.KSCARD, (int)aDr[aCol]);
+                            value = orgRefCk(enumTables.KSCARD, (int)aDr[aCol]);
                         }
                         else
                         {
-                            value = refCk(enumTables.KSCARD, (int)aDr[aCol], false);
+                            value = matchingRefCk(enumTables.KSCARD, (int)aDr[aCol], false);
                         }
                         if ((int)value == 0)
                         { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.KSCARD.ToString(), (int)aDr[aCol])); }
@@ -432,11 +432,11 @@ namespace CaldaLin
                     {
                         if (!info.Matching)
                         {
-                            value = RefCk(enumTables.CLCARD, (int)aDr[aCol]);
+                            value = orgRefCk(enumTables.CLCARD, (int)aDr[aCol]);
                         }
                         else
                         {
-                            value = refCk(enumTables.CLCARD, (int)aDr[aCol], false);
+                            value = matchingRefCk(enumTables.CLCARD, (int)aDr[aCol], false);
                         }
                         if ((int)value == 0)
                         { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.CLCARD.ToString(), (int)aDr[aCol])); }
@@ -446,11 +446,11 @@ namespace CaldaLin
                 {
                     if (!info.Matching)
                     {
-                        value = RefCk(enumTables.BANKACC, (int)aDr[aCol]);
+                        value = orgRefCk(enumTables.BANKACC, (int)aDr[aCol]);
                     }
                     else
                     {
-                        value = refCk(enumTables.BANKACC, (int)aDr[aCol], false);
+                        value = matchingRefCk(enumTables.BANKACC, (int)aDr[aCol], false);
                     }
                     if ((int)value == 0)
                     { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.BANKACC.ToString(), (int)aDr[aCol])); }
@@ -461,11 +461,11 @@ namespace CaldaLin
                     {
                         if (!info.Matching)
                         {
-                            value = RefCk(enumTables.ITEMS, (int)aDr[aCol]);
+                            value = orgRefCk(enumTables.ITEMS, (int)aDr[aCol]);
                         }
                         else
                         {
-                            value = refCk(enumTables.ITEMS, (int)aDr[aCol], false);
+                            value = matchingRefCk(enumTables.ITEMS, (int)aDr[aCol], false);
                         }
                         if ((int)value == 0)
                         { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.ITEMS.ToString(), (int)aDr[aCol])); }
@@ -474,11 +474,11 @@ namespace CaldaLin
                     {
                         if (!info.Matching)
                         {
-                            value = RefCk(enumTables.DECARDS, (int)aDr[aCol]);
+                            value = orgRefCk(enumTables.DECARDS, (int)aDr[aCol]);
                         }
                         else
                         {
-                            value = refCk(enumTables.DECARDS, (int)aDr[aCol], false);
+                            value = matchingRefCk(enumTables.DECARDS, (int)aDr[aCol], false);
                         }
                         if ((int)value == 0)
                         { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.DECARDS.ToString(), (int)aDr[aCol])); }
@@ -487,11 +487,11 @@ namespace CaldaLin
                     {
                         if (!info.Matching)
                         {
-                            value = RefCk(enumTables.SRVCARD, (int)aDr[aCol]);
+                            value = orgRefCk(enumTables.SRVCARD, (int)aDr[aCol]);
                         }
                         else
                         {
-                            value = refCk(enumTables.SRVCARD, (int)aDr[aCol], false);
+                            value = matchingRefCk(enumTables.SRVCARD, (int)aDr[aCol], false);
                         }
                         if ((int)value == 0)
                         { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.SRVCARD.ToString(), (int)aDr[aCol])); }
@@ -505,7 +505,7 @@ namespace CaldaLin
                     }
                     else
                     {
-                        value = refCk(null, (int)aDr[aCol], true);
+                        value = matchingRefCk(null, (int)aDr[aCol], true);
                     }
                     if ((int)value == 0)
                     { aErrorLst.Add(string.Format(ErrStr, longTable(aTbl), aCol.ColumnName, enumTables.BANKACC.ToString(), (int)aDr[aCol])); }
@@ -1212,24 +1212,24 @@ namespace CaldaLin
         public double RoundToNearest(double number, int digits)
         {
             CultureInfo cultureInfo = CultureInfo.CurrentCulture;
-            string datawith = Convert.ToString(number);
-            int decimalSeparatorIndex = datawith.LastIndexOf(cultureInfo.NumberFormat.CurrencyDecimalSeparator);
-            if ((((datawith.Length - (decimalSeparatorIndex + 1)) <= digits) | (decimalSeparatorIndex == -1)))
+            string numberText = Convert.ToString(number);
+            int decimalSeparatorIndex = numberText.LastIndexOf(cultureInfo.NumberFormat.CurrencyDecimalSeparator);
+            if ((((numberText.Length - (decimalSeparatorIndex + 1)) <= digits) | (decimalSeparatorIndex == -1)))
             {
                 return number;
             }
-            int hasFraction = Convert.ToInt32(datawith.Substring(decimalSeparatorIndex + digits + 1, 1));
-            double resReference;
-            double wholeNumber = Convert.ToDouble(datawith.Substring(0, decimalSeparatorIndex + digits + 1));
-            if (hasFraction == 5)
+            int nextDigit = Convert.ToInt32(numberText.Substring(decimalSeparatorIndex + digits + 1, 1));
+            double result;
+            double wholeNumber = Convert.ToDouble(numberText.Substring(0, decimalSeparatorIndex + digits + 1));
+            if (nextDigit == 5)
             {
-                resReference = wholeNumber + (1 / Math.Pow(10, digits));
+                result = wholeNumber + (1 / Math.Pow(10, digits));
             }
             else
             {
-                resReference = Math.Round(number, digits);
+                result = Math.Round(number, digits);
             }
-            return resReference;
+            return result;
         }
 
         public int RecordingToPos(SqlConnection db, SqlTransaction transaction, enumTablesForPos enumtable, JObject jtoken, out string ErrMsg)
@@ -1616,7 +1616,7 @@ namespace CaldaLin
 
         public bool tableInsertForChange(string tableType, string status, JArray jsonMainNode)
         {
-            Func<string, int, int, string, SqlConnection, SqlTransaction, int> bSm_Insert
+            Func<string, int, int, string, SqlConnection, SqlTransaction, int> matchingInsert
                       = ((LogotableName, branchId, centerId, ErrMsg, conn, transaction) =>
                       {
                           ErrMsg = "";
@@ -1752,7 +1752,7 @@ namespace CaldaLin
                 }
                 return thisRef;
             });
-            var recordCount = false;
+            var isRecorded = false;
             if (jsonMainNode.Count != 0)
             {
                 SqlConnection conn = new SqlConnection(sqlserverdal.getConnString() + ";Application Name=Galravia Branch-transaction");
@@ -1784,7 +1784,7 @@ namespace CaldaLin
                             isProcces = (itemReference > 0);
                             if (info.Matching && isProcces)
                             {
-                                bSm_Insert("ITEMS", itemReference, (int)jsonMainNode[i]["LOGICALREF"], errReference, conn, transaction);
+                                matchingInsert("ITEMS", itemReference, (int)jsonMainNode[i]["LOGICALREF"], errReference, conn, transaction);
                             }
                         }
                         else
@@ -1888,7 +1888,7 @@ namespace CaldaLin
                         // işlemler tamam ise commit eder
                         if ((itemReference > 0) && (isProcces))
                         {
-                            recordCount = true;
+                            isRecorded = true;
                             transaction.Commit();
                         }
                         else
@@ -1922,8 +1922,8 @@ namespace CaldaLin
                             if (alref != -1)
                             {
                                 if (info.Matching)
-                                    bSm_Insert("CLCARD", alref, (int)jsonMainNode[i]["LOGICALREF"], errReference, conn, transaction);
-                                recordCount = true;
+                                    matchingInsert("CLCARD", alref, (int)jsonMainNode[i]["LOGICALREF"], errReference, conn, transaction);
+                                isRecorded = true;
                                 transaction.Commit();
                             }
                             else
@@ -1933,28 +1933,28 @@ namespace CaldaLin
                         }
                         else
                         {
-                            string clcode = "";
+                            string oldClCode = "";
                             try
                             {
                                 if (!info.Matching)
                                 {
-                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE ORGLOGICREF=" + jsonMainNode[i]["LOGICALREF"]).Rows[0][0].ToString().Trim();
+                                    oldClCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE ORGLOGICREF=" + jsonMainNode[i]["LOGICALREF"]).Rows[0][0].ToString().Trim();
                                 }
                                 else
                                 {
-                                    clcode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE LOGICALREF=" + clCardRef).Rows[0][0].ToString().Trim();
+                                    oldClCode = sqlserverdal.GetDataTable("SELECT CODE FROM " + shortTable("CLCARD", false) + " WITH (NOLOCK) WHERE LOGICALREF=" + clCardRef).Rows[0][0].ToString().Trim();
                                 }
                             }
                             catch (Exception)
                             { }
-                            if (clcode != ParseSimple(jsonMainNode[i]["CODE"].ToString()))
+                            if (oldClCode != ParseSimple(jsonMainNode[i]["CODE"].ToString()))
                             {
                                 string clCode = CodeGenerator("CODE", enumTables.CLCARD, "");
                                 jsonMainNode[i]["CODE"] = clCode;
                             }
                             if (Updating(conn, transaction, enumTables.CLCARD, (JObject)jsonMainNode[i], clCardRef, null, out errReference))
                             {
-                                recordCount = true;
+                                isRecorded = true;
                                 transaction.Commit();
                             }
                             else
@@ -1969,11 +1969,11 @@ namespace CaldaLin
                     if (tableType.Contains("_PRICEDOCUMENT"))
                     {
                         SqlTransaction transaction = conn.BeginTransaction();
-                        var Reference_potcketPos = "";
+                        var errReferenceHeader = "";
                         string docCode = getCodePos("");
                         jsonMainNode[i]["USER_DOC_NUMBER"] = docCode;
-                        int alrefPos = RecordingToPos(conn, transaction, enumTablesForPos.BS_PRICE_TRAN_HEADRES, (JObject)jsonMainNode[i], out Reference_potcketPos);
-                        var Reference = "";
+                        int alrefPos = RecordingToPos(conn, transaction, enumTablesForPos.BS_PRICE_TRAN_HEADRES, (JObject)jsonMainNode[i], out errReferenceHeader);
+                        var errReferenceLine = "";
                         if (alrefPos != -1)
                         {
                             foreach (JObject jlines in jsonMainNode[i]["BS_PRICE_TRAN_LINES"])
@@ -1981,13 +1981,13 @@ namespace CaldaLin
                                 jlines["HEADER_CODE"] = docCode;
                                 jlines["STOCK_CODE"] = getCenter_ItemCode((int)jlines["STOCK_REFERANSNR"]);
                                 jlines["STOCK_REFERANSNR"] = getCenter_Logicalref(enumTables.ITEMS, (int)jlines["STOCK_REFERANSNR"]);
-                                alrefPos = RecordingToPos(conn, transaction, enumTablesForPos.BS_PRICE_TRAN_LINES, jlines, out Reference);
+                                alrefPos = RecordingToPos(conn, transaction, enumTablesForPos.BS_PRICE_TRAN_LINES, jlines, out errReferenceLine);
                                 if (alrefPos == -1) break;
                             }
                         }
                         if (alrefPos != -1)
                         {
-                            recordCount = true;
+                            isRecorded = true;
                             transaction.Commit();
                         }
                         else
@@ -2001,7 +2001,7 @@ namespace CaldaLin
                 jsonMainNode.RemoveAll();
                 jsonMainNode = null;
             }
-            return recordCount;
+            return isRecorded;
         }
 
         private enum komut

@@ -84,10 +84,10 @@ namespace EntiretyObjects
         {
             try
             {
-                var user_ = new SqlParameter[] { new SqlParameter("@NAME", user), new SqlParameter("@PASSWORD", password) };
-                var period = new SqlParameter[] { new SqlParameter("@FIRMNR", firmNr), new SqlParameter("@NR", periodNr) };
-                if ((GetDataTable("SELECT LOGICALREF FROM L_CAPIUSER WHERE NAME=@NAME AND PASSWORD=@PASSWORD", user_).Rows.Count == 0)
-                    || (GetDataTable("SELECT LOGICALREF FROM L_CAPIPERIOD WHERE FIRMNR=@FIRMNR AND NR=@NR", period).Rows.Count == 0))
+                var userParameters = new SqlParameter[] { new SqlParameter("@NAME", user), new SqlParameter("@PASSWORD", password) };
+                var periodParameters = new SqlParameter[] { new SqlParameter("@FIRMNR", firmNr), new SqlParameter("@NR", periodNr) };
+                if ((GetDataTable("SELECT LOGICALREF FROM L_CAPIUSER WHERE NAME=@NAME AND PASSWORD=@PASSWORD", userParameters).Rows.Count == 0)
+                    || (GetDataTable("SELECT LOGICALREF FROM L_CAPIPERIOD WHERE FIRMNR=@FIRMNR AND NR=@NR", periodParameters).Rows.Count == 0))
                 {
                     return false;
                 }
